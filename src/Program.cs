@@ -1,6 +1,11 @@
 using System;
+using System.Configuration;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
+using AutoBak2.Forms;
+using AutoBak2.LiSeClient;
+using AutoBak2.Utils;
 
 namespace AutoBak2
 {
@@ -32,6 +37,35 @@ namespace AutoBak2
             }
 
             ApplicationConfiguration.Initialize();
+
+            // The licence gate: the program runs only with a key that the licence server accepts.
+            // The activation form is shown on this thread, which pumps messages while it waits.
+            var licenseOptions = new LiSeGateOptions
+            {
+                BaseUri = new Uri(ConfigurationManager.AppSettings["LicenseServerUri"])
+            };
+            var ui = new WindowsFormsSynchronizationContext();
+            SynchronizationContext.SetSynchronizationContext(ui);
+            var gate = LiSeGate.EnsureValidAsync(licenseOptions, appName =>
+            {
+                var key = new TaskCompletionSource<string>();
+                ui.Post(_ => key.SetResult(ActivationForm.Prompt(licenseOptions, appName)), null);
+                return key.Task;
+            });
+            while (!gate.IsCompleted)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            try
+            {
+                if (!gate.GetAwaiter().GetResult()) return;
+            }
+            catch (Exception ex)
+            {
+                MessageHandler.DisplayErrorBox("License check", $"The license could not be checked: {ex.Message}");
+                return;
+            }
 
             // Background waiter that lets second-instance launches wake this process
             new Thread(() =>

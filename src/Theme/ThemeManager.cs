@@ -32,8 +32,12 @@ namespace AutoBak2.Theme
             if (CurrentMode == mode) return;
 
             CurrentMode = mode;
-            // Nothing is saved here; persist only decides whether ThemeChanged fires.
-            if (persist) ThemeChanged?.Invoke(null, EventArgs.Empty);
+            // With persist, the mode is saved for the next start and ThemeChanged fires.
+            if (persist)
+            {
+                ThemeSettingsStore.Save(mode);
+                ThemeChanged?.Invoke(null, EventArgs.Empty);
+            }
         }
 
         public static void ApplyTo(Control? form)
