@@ -104,6 +104,8 @@ internal sealed class WindowHost : IDisposable
 
     public WindowHost()
     {
+        // Makes a control call from another thread that is not marshalled fail, as on Windows.
+        Control.CheckForIllegalCrossThreadCalls = true;
         using var created = new ManualResetEventSlim();
         _thread = new Thread(() =>
         {
