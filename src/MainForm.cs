@@ -22,7 +22,6 @@ namespace AutoBak2
 
         public readonly FlowLayoutPanel flowLayoutPanelInstances;
         private readonly NotifyIcon _notifyIcon;
-        private readonly ScheduleDispatcher _dispatcher;
         // While set, the window stays hidden in the tray until ShowFromTray.
         private bool _startHidden;
 
@@ -69,11 +68,11 @@ namespace AutoBak2
             // the window is hidden in the tray.
             CreateHandle();
 
-            _dispatcher = new ScheduleDispatcher();
-            _ = Task.Run(_dispatcher.RunScheduleAsync);
+            var dispatcher = new ScheduleDispatcher();
+            _ = Task.Run(dispatcher.RunScheduleAsync);
             foreach (var card in flowLayoutPanelInstances.Controls.OfType<InstanceCard>())
                 if (card._config.IsActive && card._config.RunOnStartup)
-                    _ = _dispatcher.TriggerNow(card._config.Name);
+                    _ = dispatcher.TriggerNow(card._config.Name);
         }
 
         public NotifyIcon GetNotifyIcon() => _notifyIcon;

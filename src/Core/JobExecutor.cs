@@ -47,8 +47,9 @@ namespace AutoBak2.Core
             var lockState = LockGuard.Inspect(job.SourcePath);
             if (lockState.ShouldBlock)
             {
-                Logger.Warn(job.Name, LockGuard.Describe(lockState));
-                throw new IOException(LockGuard.Describe(lockState));
+                string held = LockGuard.Describe(lockState);
+                Logger.Warn(job.Name, held);
+                throw new IOException(held);
             }
 
             string sourceRoot = Path.GetFullPath(job.SourcePath).TrimEnd(Path.DirectorySeparatorChar);
