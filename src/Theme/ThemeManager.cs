@@ -22,7 +22,7 @@ namespace AutoBak2.Theme
         public static void InitializeFromDisk()
         {
             var mode = ThemeSettingsStore.Load();
-            // persist: false, so the loaded mode is set without raising ThemeChanged.
+            // persist: false, so the loaded mode is not written back to disk.
             SetMode(mode, persist: false);
         }
 
@@ -32,12 +32,9 @@ namespace AutoBak2.Theme
             if (CurrentMode == mode) return;
 
             CurrentMode = mode;
-            // With persist, the mode is saved for the next start and ThemeChanged fires.
-            if (persist)
-            {
-                ThemeSettingsStore.Save(mode);
-                ThemeChanged?.Invoke(null, EventArgs.Empty);
-            }
+            // With persist, the mode is saved for the next start; ThemeChanged fires on every change.
+            if (persist) ThemeSettingsStore.Save(mode);
+            ThemeChanged?.Invoke(null, EventArgs.Empty);
         }
 
         public static void ApplyTo(Control? form)

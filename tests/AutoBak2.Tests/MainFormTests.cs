@@ -76,6 +76,11 @@ public class MainFormTests
 
         Assert.Equal(ThemePalette.Dark.Back, host.Ui(() => host.Form.BackColor));
         Assert.Equal(ThemeMode.Dark, ThemeSettingsStore.Load());
+
+        // Without persist the open window still follows the change, and the file keeps Dark.
+        host.Ui(() => { ThemeManager.SetMode(ThemeMode.Light, persist: false); return 0; });
+        Assert.Equal(ThemePalette.Light.Back, host.Ui(() => host.Form.BackColor));
+        Assert.Equal(ThemeMode.Dark, ThemeSettingsStore.Load());
     }
 
     [Fact]
