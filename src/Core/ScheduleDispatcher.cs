@@ -27,6 +27,8 @@ namespace AutoBak2.Core
 
         private readonly HashSet<string> _warned5Min = new();
         private readonly HashSet<string> _warned1Min = new();
+        private readonly HashSet<string> _failedToSchedule = new();
+        private readonly object _runLock = new();
         private List<InstanceConfig> _instances = new();
         private int DispatcherTickrate = 1000;
 
@@ -110,10 +112,14 @@ namespace AutoBak2.Core
                             // instances on later ticks.
                             _ = Task.Run(() => RunInstance(instance));
                         }
+                        _failedToSchedule.Remove(instance.Name);
                     }
                     catch (Exception ex)
                     {
-                        // Don't let a single broken instance crash the whole loop
+                        // Don't let a single broken instance crash the whole loop; its error is
+                        // logged once, until it schedules again.
+                        if (_failedToSchedule.Add(instance.Name))
+                            Logger.Error(instance.Name, $"Could not be scheduled: {ex.Message}");
                     }
                 }
             }
@@ -161,10 +167,13 @@ namespace AutoBak2.Core
 
         private async Task RunInstance(InstanceConfig instance, JobSource source = JobSource.Automatic)
         {
-            // The check and the set are not atomic, so a TriggerNow and a due tick arriving
-            // together can both pass this line.
-            if (instance.IsRunning) return;
-            instance.IsRunning = true;
+            // The check and the set happen under one lock, so a TriggerNow and a due tick arriving
+            // together cannot both pass.
+            lock (_runLock)
+            {
+                if (instance.IsRunning) return;
+                instance.IsRunning = true;
+            }
             try
             {
                 var job = JobConfigurationManager.LoadJob(instance.AssignedJob);
@@ -205,6 +214,10 @@ namespace AutoBak2.Core
             }
             finally
             {
+                // The run result goes onto the object in _instances too, before the flag is
+                // cleared, so a RefreshInstance during the run does not leave the job due again.
+                var current = _instances.FirstOrDefault(i => i.Name == instance.Name);
+                if (current != null) { current.LastRun = instance.LastRun; current.LastRunSuccess = instance.LastRunSuccess; }
                 instance.IsRunning = false;
                 // The instance in _instances may have been replaced by RefreshInstance while the
                 // job ran. So the running flag is also cleared by name on whatever object is there

@@ -34,6 +34,22 @@ public class BackupRunTests
     }
 
     [Fact]
+    public void A_refresh_while_the_job_runs_keeps_the_run_result_so_the_job_is_not_due_again()
+    {
+        var job = TestEnv.AddJob("refreshed", limit: 3);
+        TestEnv.AddInstance("refreshed", new ScheduleConfig { IntervalEvery = 1, IntervalUnit = "Hours" }, active: true);
+        var dispatcher = new ScheduleDispatcher();
+        _ = Task.Run(dispatcher.RunScheduleAsync);
+
+        TestEnv.WaitUntil(() => dispatcher.IsInstanceRunning("refreshed"));
+        dispatcher.RefreshInstance("refreshed");
+        TestEnv.WaitUntil(() => TestEnv.Load("refreshed")?.LastRunSuccess == true);
+        Thread.Sleep(2500);
+
+        Assert.Single(TestEnv.Versions(job));
+    }
+
+    [Fact]
     public void A_fresh_lock_blocks_the_run_and_a_stale_one_does_not()
     {
         var job = TestEnv.AddJob("locked");
