@@ -49,7 +49,7 @@ public static class InstanceConfigurationManager
         return input;
     }
 
-    public static void SaveInstance(InstanceConfig instance, string arg)
+    public static void SaveInstance(InstanceConfig instance, string silent)
     {
         if (string.IsNullOrWhiteSpace(instance.Name))
         {
@@ -63,8 +63,8 @@ public static class InstanceConfigurationManager
         // Overwrites any existing instance with the same sanitised name without asking.
         File.WriteAllText(GetFilePath(instance.Name), json);
 
-        // A non-null arg suppresses the success box, e.g. for saves made without user interaction.
-        if (arg == null)
+        // A non-null silent value suppresses the success box, e.g. for saves without user interaction.
+        if (silent == null)
         {
             MessageHandler.DisplayInfoBox("Success", $"Instance '{instance.Name}' saved successfully.");
         }
