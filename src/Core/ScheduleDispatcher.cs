@@ -75,20 +75,20 @@ namespace AutoBak2.Core
                             if (nextRun.HasValue)
                             {
                                 double minsLeft = (nextRun.Value - DateTime.Now).TotalMinutes;
-                                bool is5MinInterval = schedule.ScheduleMode == "Interval" &&
-                                                      GetIntervalSpan(schedule).TotalMinutes < 5;
-                                bool is1MinInterval = schedule.ScheduleMode == "Interval" &&
-                                                      GetIntervalSpan(schedule).TotalMinutes < 1;
+                                bool isUnder5MinInterval = schedule.ScheduleMode == "Interval" &&
+                                                           GetIntervalSpan(schedule).TotalMinutes < 5;
+                                bool isUnder1MinInterval = schedule.ScheduleMode == "Interval" &&
+                                                           GetIntervalSpan(schedule).TotalMinutes < 1;
 
                                 // The 5-minute warning is skipped for intervals shorter than 5
                                 // minutes, since every cycle would start inside the window. The
                                 // lower bound of 1 keeps it from overlapping the 1-minute warning.
-                                if (!is5MinInterval && minsLeft <= 5 && minsLeft > 1 && !_warned5Min.Contains(instance.Name))
+                                if (!isUnder5MinInterval && minsLeft <= 5 && minsLeft > 1 && !_warned5Min.Contains(instance.Name))
                                 {
                                     NotifyBalloon("Backup soon", $"Job '{instance.Name}' starts in 5 minutes.");
                                     _warned5Min.Add(instance.Name);
                                 }
-                                if (!is1MinInterval && minsLeft <= 1 && minsLeft > 0 && !_warned1Min.Contains(instance.Name))
+                                if (!isUnder1MinInterval && minsLeft <= 1 && minsLeft > 0 && !_warned1Min.Contains(instance.Name))
                                 {
                                     NotifyBalloon("Backup soon", $"Job '{instance.Name}' starts in 1 minute.");
                                     _warned1Min.Add(instance.Name);
