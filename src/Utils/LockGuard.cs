@@ -64,7 +64,7 @@ namespace AutoBak2.Utils
                 state.Age.TotalMinutes < 1 ? "less than a minute"
                 : state.Age.TotalHours < 1 ? $"{(int)state.Age.TotalMinutes} min"
                 :                            $"{state.Age.TotalHours:0.#} h";
-            return ".rhglock present, held for " + held;
+            return LockFileName + " present, held for " + held;
         }
     }
 }
